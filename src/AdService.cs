@@ -70,7 +70,8 @@ public static class AdService
             using var root = new DirectoryEntry("LDAP://RootDSE");
             var ncDn = root.Properties["defaultNamingContext"].Value?.ToString();
             if (string.IsNullOrEmpty(ncDn)) return null;
-            using var searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + ncDn))
+            using var searchRoot = new DirectoryEntry("LDAP://" + ncDn);
+            using var searcher = new DirectorySearcher(searchRoot)
             {
                 Filter = "(&(objectClass=group)(cn=" + EscapeLdapFilter(groupName) + "))",
                 PropertiesToLoad = { "distinguishedName" }
@@ -95,13 +96,15 @@ public static class AdService
             var ldapFilter = string.IsNullOrWhiteSpace(filter)
                 ? "(objectClass=group)"
                 : "(&(objectClass=group)(anr=" + EscapeLdapFilter(filter) + "))";
-            using var searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + ncDn))
+            using var searchRoot = new DirectoryEntry("LDAP://" + ncDn);
+            using var searcher = new DirectorySearcher(searchRoot)
             {
                 Filter = ldapFilter,
                 SizeLimit = 50,
                 PropertiesToLoad = { "cn", "distinguishedName" }
             };
-            foreach (SearchResult sr in searcher.FindAll())
+            using var searchResults = searcher.FindAll();
+            foreach (SearchResult sr in searchResults)
             {
                 var name = sr.Properties["cn"]?[0]?.ToString() ?? "";
                 var dn = sr.Properties["distinguishedName"]?[0]?.ToString() ?? "";
@@ -130,13 +133,15 @@ public static class AdService
             // Users exclude computers here because computer objects also match objectClass=user;
             // anr matches the text against several naming attributes.
             var ldapFilter = "(&(|(objectClass=group)(&(objectClass=user)(!(objectClass=computer))))(anr=" + EscapeLdapFilter(filter) + "))";
-            using var searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + ncDn))
+            using var searchRoot = new DirectoryEntry("LDAP://" + ncDn);
+            using var searcher = new DirectorySearcher(searchRoot)
             {
                 Filter = ldapFilter,
                 SizeLimit = 50,
                 PropertiesToLoad = { "cn", "distinguishedName", "objectClass", "sAMAccountName" }
             };
-            foreach (SearchResult sr in searcher.FindAll())
+            using var searchResults = searcher.FindAll();
+            foreach (SearchResult sr in searchResults)
             {
                 var name = sr.Properties["cn"]?[0]?.ToString() ?? "";
                 var dn = sr.Properties["distinguishedName"]?[0]?.ToString() ?? "";
@@ -224,7 +229,8 @@ public static class AdService
             using var root = new DirectoryEntry("LDAP://RootDSE");
             var cfgDn = root.Properties["configurationNamingContext"].Value?.ToString();
             if (string.IsNullOrEmpty(cfgDn)) return "";
-            using var searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + cfgDn))
+            using var searchRoot = new DirectoryEntry("LDAP://" + cfgDn);
+            using var searcher = new DirectorySearcher(searchRoot)
             {
                 Filter = "(&(objectClass=crossRef)(nCName=" + defaultNamingContext + "))",
                 PropertiesToLoad = { "nETBIOSName" }

@@ -34,6 +34,11 @@ public class SearchResult
     public PropertyCollection Properties { get; }
 }
 
+public class SearchResultCollection(IEnumerable<SearchResult> results) : List<SearchResult>(results), IDisposable
+{
+    public void Dispose() { }
+}
+
 public class DirectoryEntry(string path) : IDisposable
 {
     private PropertyCollection? _properties;
@@ -54,7 +59,7 @@ public class DirectorySearcher(DirectoryEntry searchRoot) : IDisposable
 
     public SearchResult? FindOne() => Find(1).FirstOrDefault();
 
-    public List<SearchResult> FindAll() => Find(SizeLimit);
+    public SearchResultCollection FindAll() => new(Find(SizeLimit));
 
     private List<SearchResult> Find(int sizeLimit) =>
         Ldap.Search(searchRoot.Dn, Filter, SearchScope.Subtree, sizeLimit, PropertiesToLoad)
