@@ -59,11 +59,11 @@ public class DirectorySearcher(DirectoryEntry searchRoot) : IDisposable
 
     public SearchResult? FindOne() => Find(1).FirstOrDefault();
 
-    public SearchResultCollection FindAll() => new(Find(SizeLimit));
+    public SearchResultCollection FindAll() => Find(SizeLimit);
 
-    private List<SearchResult> Find(int sizeLimit) =>
-        Ldap.Search(searchRoot.Dn, Filter, SearchScope.Subtree, sizeLimit, PropertiesToLoad)
-            .Select(entry => new SearchResult(entry)).ToList();
+    private SearchResultCollection Find(int sizeLimit) =>
+        new(Ldap.Search(searchRoot.Dn, Filter, SearchScope.Subtree, sizeLimit, PropertiesToLoad)
+            .Select(entry => new SearchResult(entry)));
 
     public void Dispose() { }
 }
